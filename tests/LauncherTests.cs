@@ -117,6 +117,7 @@ namespace ABESoloLifecycleManager.Tests
             foreach (Process host in Process.GetProcessesByName("OWINHOST").Where(p => !before.Contains(p.Id)))
             {
                 host.Kill();
+                host.WaitForExit(); // until it is gone, so that the next start does not see it
             }
         }
 
@@ -200,7 +201,7 @@ namespace ABESoloLifecycleManager.Tests
 
                 Assert.Equal(0, Launch(dir, "Simulation", url));
                 Assert.Contains("OWIN process already running, an additional OWIN process will not be started.", Output(dir));
-                Assert.Equal(running.Length, Hosts().Length);
+                Assert.Empty(Hosts().Except(running));
             }
             finally
             {
