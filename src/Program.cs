@@ -268,11 +268,17 @@ namespace ABESoloLifecycleManager
                     {
                         // An OWIN host counts as ours only if its executable path contains the
                         // install folder name. A host started from a configured path without that
-                        // folder name is not detected, and another one is started.
-                        if (p.MainModule.FileName.ToUpperInvariant().Contains(("Basic Engineering V12.0").ToUpperInvariant()))
+                        // folder name, or whose path cannot be read (another user's, or of other
+                        // bitness), is not detected, and another one is started.
+                        try
                         {
-                            alreadyExists = true;
+                            if (p.MainModule.FileName.ToUpperInvariant().Contains(("Basic Engineering V12.0").ToUpperInvariant()))
+                            {
+                                alreadyExists = true;
+                            }
                         }
+                        catch (System.ComponentModel.Win32Exception)
+                        { }
                     }
                 }
             }
