@@ -109,7 +109,7 @@ namespace ABESoloLifecycleManager
                     StartupType = args[0];
                     // The URL from the command line replaces the configured one only if it points
                     // at localhost. Any other value keeps the configured URL.
-                    if ((args[1].StartsWith("http://localhost:") || args[1].StartsWith("https://localhost:")))
+                    if (args[1].StartsWith("http://localhost:") || args[1].StartsWith("https://localhost:"))
                     {
                         StartURLFullPath = args[1];
                     }
@@ -272,7 +272,7 @@ namespace ABESoloLifecycleManager
                         // bitness), is not detected, and another one is started.
                         try
                         {
-                            if (p.MainModule.FileName.ToUpperInvariant().Contains(("Basic Engineering V12.0").ToUpperInvariant()))
+                            if (p.MainModule.FileName.ToUpperInvariant().Contains("Basic Engineering V12.0".ToUpperInvariant()))
                             {
                                 alreadyExists = true;
                             }
